@@ -27,6 +27,9 @@ namespace EvdeTix.Oi
         [DisplayName("2. Neu laden alle (Sekunden)")]
         public int Sekunden { get; set; } = 60;
 
+        [DisplayName("3. Adresse Binance Futures")]
+        public string AdresseBinance { get; set; } = "https://fapi.binance.com";
+
         // live = aktuelle OI aus /openInterest · _oi = 5-min-Historie aus openInterestHist
         private const long Ms = 5 * 60 * 1000L;
         private double _live;
@@ -80,7 +83,7 @@ namespace EvdeTix.Oi
         private async Task Holen(string zusatz)
         {
             using var doc = JsonDocument.Parse(await Web.GetStringAsync(
-                "https://fapi.binance.com/futures/data/openInterestHist?symbol=BTCUSDT&period=5m&limit=500" + zusatz));
+                AdresseBinance + "/futures/data/openInterestHist?symbol=BTCUSDT&period=5m&limit=500" + zusatz));
             lock (_lock)
                 foreach (var z in doc.RootElement.EnumerateArray())
                     _oi[z.GetProperty("timestamp").GetInt64()] = Zahl(z.GetProperty("sumOpenInterest"));
@@ -114,7 +117,7 @@ namespace EvdeTix.Oi
                     lock (_lock) neu = _oi.Count != vorher;  // neue 5-min-Werte: alle Balken neu bestimmen
                 }
                 using var doc = JsonDocument.Parse(await Web.GetStringAsync(
-                    "https://fapi.binance.com/fapi/v1/openInterest?symbol=BTCUSDT"));
+                    AdresseBinance + "/fapi/v1/openInterest?symbol=BTCUSDT"));
                 lock (_lock)
                 {
                     _live = Zahl(doc.RootElement.GetProperty("openInterest"));

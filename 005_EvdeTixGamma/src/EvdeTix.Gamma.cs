@@ -124,6 +124,10 @@ namespace EvdeTix.Gamma
         public int KastenRand { get; set; } = 8;
         [DisplayName("15. Trefferquote zeigen (aus der Beweis-Maschine)")]
         public bool TrefferquoteZeigen { get; set; } = true;
+        [DisplayName("16. Adresse Deribit")]
+        public string AdresseDeribit { get; set; } = "https://www.deribit.com";
+        [DisplayName("17. Adresse Binance Futures")]
+        public string AdresseBinance { get; set; } = "https://fapi.binance.com";
 
         public GammaBtc() : base(true)
         {
@@ -335,7 +339,7 @@ namespace EvdeTix.Gamma
             try
             {
                 var json = await Web.GetStringAsync(
-                    "https://www.deribit.com/api/v2/public/get_book_summary_by_currency?currency=BTC&kind=option");
+                    AdresseDeribit + "/api/v2/public/get_book_summary_by_currency?currency=BTC&kind=option");
                 var erg = Rechnen(json);
                 lock (_lock) _erg = erg;
                 if (erg.JeStrike.Count > 0)
@@ -486,7 +490,7 @@ namespace EvdeTix.Gamma
             try
             {
                 using (var d = JsonDocument.Parse(await Web.GetStringAsync(
-                    "https://fapi.binance.com/futures/data/openInterestHist?symbol=BTCUSDT&period=5m&limit=49")))
+                    AdresseBinance + "/futures/data/openInterestHist?symbol=BTCUSDT&period=5m&limit=49")))
                 {
                     var werte = d.RootElement.EnumerateArray()
                         .Select(x => double.Parse(x.GetProperty("sumOpenInterest").GetString(), inv)).ToList();
@@ -497,10 +501,10 @@ namespace EvdeTix.Gamma
                     if (werte.Count >= 2)  m.Oi4h = (werte[^1] / werte[0] - 1) * 100;
                 }
                 using (var d = JsonDocument.Parse(await Web.GetStringAsync(
-                    "https://fapi.binance.com/fapi/v1/premiumIndex?symbol=BTCUSDT")))
+                    AdresseBinance + "/fapi/v1/premiumIndex?symbol=BTCUSDT")))
                     m.Funding = double.Parse(d.RootElement.GetProperty("lastFundingRate").GetString(), inv) * 100;
                 using (var d = JsonDocument.Parse(await Web.GetStringAsync(
-                    "https://fapi.binance.com/fapi/v1/klines?symbol=BTCUSDT&interval=5m&limit=13")))
+                    AdresseBinance + "/fapi/v1/klines?symbol=BTCUSDT&interval=5m&limit=13")))
                 {
                     var kerzen = d.RootElement.EnumerateArray().ToList();
                     // Kline field 1 is the open and field 4 is the close. The change runs from the

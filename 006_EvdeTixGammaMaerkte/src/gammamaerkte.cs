@@ -45,6 +45,7 @@ namespace EvdeTix.GammaMaerkte
         [DisplayName("10. Zusammenspiel zeigen (Gamma, VWAP, Orderbuch)")] public bool ZusammenspielZeigen { get; set; } = true;
         [DisplayName("11. Zusammenspiel: Abstand in % vom Preis")] public decimal Toleranz { get; set; } = 0.1m;
         [DisplayName("12. Zusammenspiel: grosse Order ab (Kontrakte, 0 = automatisch)")] public decimal GrosseOrder { get; set; }
+        [DisplayName("13. Adresse Nasdaq")] public string AdresseNasdaq { get; set; } = "https://api.nasdaq.com";
 
         private readonly object _lock = new();
         private Ergebnis _erg;
@@ -202,7 +203,7 @@ namespace EvdeTix.GammaMaerkte
                     var heute = DateTime.UtcNow;
                     var von = heute.Date;
                     var bis = von.AddDays(Tage);
-                    var url = $"https://api.nasdaq.com/api/quote/{symbol}/option-chain?assetclass={typ}&limit=20000" +
+                    var url = $"{AdresseNasdaq}/api/quote/{symbol}/option-chain?assetclass={typ}&limit=20000" +
                               $"&fromdate={von:yyyy-MM-dd}&todate={bis:yyyy-MM-dd}&excode=oprac&callput=callput&money=all&type=all";
                     var roh = await Web.GetStringAsync(url);
                     var t = Lesen(symbol, roh);

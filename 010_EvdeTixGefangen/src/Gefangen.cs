@@ -77,6 +77,7 @@ namespace EvdeTix.Gefangen
         [DisplayName("10. Hebel-Linien zeigen (groesster Block je Seite)")] public bool HebelZeigen { get; set; } = true;
         [DisplayName("11. Hebel (mit Komma getrennt)")] public string HebelListe { get; set; } = "10,20,25";
         [DisplayName("12. Hebel-Linien: Beschriftung bei % der Chartbreite")] public int HebelText { get; set; } = 45;
+        [DisplayName("13. Adresse Binance Futures")] public string AdresseBinance { get; set; } = "https://fapi.binance.com";
 
         // Hebel = Schaetzung. Longs werden beim Fallen, Shorts beim Steigen des Preises liquidiert,
         // grob bei 1/h Abstand vom Einstieg abzueglich 0,5 % Marge.
@@ -143,7 +144,7 @@ namespace EvdeTix.Gefangen
         private async Task OiHolen(string zusatz)
         {
             var text = await Web.GetStringAsync(
-                $"https://fapi.binance.com/futures/data/openInterestHist?symbol=BTCUSDT&period=5m&limit=500{zusatz}");
+                $"{AdresseBinance}/futures/data/openInterestHist?symbol=BTCUSDT&period=5m&limit=500{zusatz}");
             using var doc = JsonDocument.Parse(text);
             lock (_lock)
                 foreach (var e in doc.RootElement.EnumerateArray())
@@ -153,7 +154,7 @@ namespace EvdeTix.Gefangen
         // liefert die letzte Open-Time und wie viele Kerzen angekommen sind
         private async Task<(long Letzte, int Anzahl)> KerzenHolen(string zusatz)
         {
-            var text = await Web.GetStringAsync($"https://fapi.binance.com/fapi/v1/klines" +
+            var text = await Web.GetStringAsync($"{AdresseBinance}/fapi/v1/klines" +
                 $"?symbol=BTCUSDT&interval=5m&limit=1500{zusatz}");
             using var doc = JsonDocument.Parse(text);
             long letzte = 0; int n = 0;

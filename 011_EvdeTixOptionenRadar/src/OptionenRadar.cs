@@ -95,6 +95,9 @@ namespace EvdeTix.OptionenRadar
         [DisplayName("8. Abstand der Linien vom rechten Rand (Pixel)")]
         public int Abstand { get; set; } = 175;
 
+        [DisplayName("9. Adresse Deribit")]
+        public string AdresseDeribit { get; set; } = "https://www.deribit.com";
+
         public OptionenRadar() : base(true)
         {
             DenyToChangePanel = true;
@@ -141,7 +144,7 @@ namespace EvdeTix.OptionenRadar
                 try
                 {
                     var json = await Web.GetStringAsync(
-                        "https://www.deribit.com/api/v2/public/get_book_summary_by_currency?currency=BTC&kind=option");
+                        AdresseDeribit + "/api/v2/public/get_book_summary_by_currency?currency=BTC&kind=option");
                     erg = Rechnen(json);
 
                     // DVOL (impliziter Volatilitätsindex) zusätzlich holen
@@ -153,7 +156,7 @@ namespace EvdeTix.OptionenRadar
                         // even with small gaps.
                         long seit = bis - 93_600_000L;
                         var s = await Web.GetStringAsync(
-                            $"https://www.deribit.com/api/v2/public/get_volatility_index_data?currency=BTC&start_timestamp={seit}&end_timestamp={bis}&resolution=3600");
+                            $"{AdresseDeribit}/api/v2/public/get_volatility_index_data?currency=BTC&start_timestamp={seit}&end_timestamp={bis}&resolution=3600");
                         using var doc = System.Text.Json.JsonDocument.Parse(s);
                         var punkte = doc.RootElement.GetProperty("result").GetProperty("data")
                             .EnumerateArray().ToList();

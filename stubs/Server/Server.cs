@@ -21,7 +21,7 @@ namespace EvdeTix.Server
 
     public sealed class Server : IDisposable
     {
-        private static readonly Dienst[] Dienste = { };
+        private static readonly Dienst[] Dienste = { Binance.Antworten, Deribit.Antworten, Nasdaq.Antworten };
 
         private readonly HttpListener _listener = new();
 

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using ATAS.Indicators;
 using EvdeTix.Chart;
 
@@ -23,6 +26,27 @@ namespace EvdeTixTests
             host.Geschichte(kerzen);
             return host;
         }
+
+        /// <summary>Ein freier Port auf 127.0.0.1 für einen Ersatz-Server im Test.</summary>
+        public static int FreierPort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            var port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        private static readonly Lazy<string> _dokumente = new(() =>
+        {
+            var home = Path.Combine(Path.GetTempPath(), "evdetix-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(home, "Documents", "EvdeTix Indikatoren"));
+            Environment.SetEnvironmentVariable("HOME", home);
+            return Path.Combine(home, "Documents", "EvdeTix Indikatoren");
+        });
+
+        /// <summary>Ordner "EvdeTix Indikatoren" in einem Dokumente-Ordner der Tests (HOME wird dafür umgesetzt).</summary>
+        public static string Dokumente => _dokumente.Value;
 
         /// <summary>Die Texte aller DrawString-Aufrufe.</summary>
         public static List<string> Texte(this IEnumerable<string> zeichnung) =>
