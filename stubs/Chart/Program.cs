@@ -37,7 +37,7 @@ namespace EvdeTix.Chart
             }
             var inv = CultureInfo.InvariantCulture;
             var jetzt = DateTime.UtcNow;
-            var start = new DateTime(jetzt.Year, jetzt.Month, jetzt.Day, jetzt.Hour, jetzt.Minute, 0, DateTimeKind.Utc);
+            var start = new DateTime(jetzt.Ticks - jetzt.Ticks % (5 * TimeSpan.TicksPerMinute), DateTimeKind.Utc);
 
             var ind = Host.Erzeugen(klasse);
             foreach (var (name, wert) in einstellungen) Host.Setzen(ind, name, wert);

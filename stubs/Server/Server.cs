@@ -28,7 +28,7 @@ namespace EvdeTix.Server
         /// <summary>Ordner der Datendateien.</summary>
         public string Ordner { get; }
 
-        /// <summary>Startzeit, auf die Minute abgerundet: relative Zeiten der Dateien zählen von hier.</summary>
+        /// <summary>Startzeit, auf 5 Minuten abgerundet: relative Zeiten der Dateien zählen von hier.</summary>
         public DateTime Start { get; }
 
         public string Adresse { get; }
@@ -37,7 +37,7 @@ namespace EvdeTix.Server
         {
             Ordner = ordner;
             var jetzt = DateTime.UtcNow;
-            Start = new DateTime(jetzt.Year, jetzt.Month, jetzt.Day, jetzt.Hour, jetzt.Minute, 0, DateTimeKind.Utc);
+            Start = new DateTime(jetzt.Ticks - jetzt.Ticks % (5 * TimeSpan.TicksPerMinute), DateTimeKind.Utc);
             Adresse = $"http://127.0.0.1:{port}";
             _listener.Prefixes.Add(Adresse + "/");
             _listener.Start();
