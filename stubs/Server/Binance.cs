@@ -2,6 +2,7 @@
 // Interest, Funding (premiumIndex) und 5-Minuten-Kerzen. Daten: binance_<SYMBOL>.csv im Datenordner, eine Zeile je
 // 5 Minuten: Zeit,Open,High,Low,Close,Volumen,Quote-Volumen,Taker-Kauf-Volumen,Open Interest,Funding.
 // Die Zeit ist die Eröffnung der Kerze; das Open Interest gilt zu diesem Zeitpunkt. Es werden nur Zeilen bis jetzt geliefert.
+// Ein leeres Open-Interest-Feld ist eine Lücke der OI-Historie (wie beim echten Dienst); die Kerze gibt es trotzdem.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -29,7 +30,7 @@ namespace EvdeTix.Server
             {
                 case "/futures/data/openInterestHist":
                     if (p["period"] != "5m") return Server.Fehler(400, "Invalid period.");
-                    var oi = Auswahl(zeilen, p, 30, 500);
+                    var oi = Auswahl(zeilen.Where(z => z.F[8].Length > 0).ToList(), p, 30, 500);
                     return oi == null ? Server.Fehler(400, "Invalid limit.") : Json(oi.Select(z => new
                     {
                         symbol = p["symbol"],
@@ -38,7 +39,8 @@ namespace EvdeTix.Server
                         timestamp = z.Zeit
                     }));
                 case "/fapi/v1/openInterest":
-                    return Json(new { openInterest = letzte.F[8], symbol = p["symbol"], time = letzte.Zeit });
+                    var mitOi = zeilen.Last(z => z.F[8].Length > 0);
+                    return Json(new { openInterest = mitOi.F[8], symbol = p["symbol"], time = mitOi.Zeit });
                 case "/fapi/v1/premiumIndex":
                     return Json(new { symbol = p["symbol"], markPrice = letzte.F[4], lastFundingRate = letzte.F[9], time = letzte.Zeit });
                 case "/fapi/v1/klines":
