@@ -468,7 +468,8 @@ namespace EvdeTix.MarketProfile
                     // Previous-day levels use the middle of their row, both for the line and for
                     // the touch test.
                     var preis = Preis(lvl) + Stufe / 2;
-                    var berührt = Beruehrt(s, preis);
+                    int berührt;
+                    lock (_lock) berührt = Beruehrt(s, preis);
                     // With NurNaked, touched levels are hidden. Otherwise they are drawn faded up
                     // to the bar that touched them.
                     if (NurNaked && berührt >= 0) continue;
