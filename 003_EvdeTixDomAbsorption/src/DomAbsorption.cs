@@ -255,6 +255,7 @@ public class DomAbsorption : Indicator
                     // The visible size only ever grows while the level lives. Refills raise it, so
                     // the traded volume must beat the largest size ever shown.
                     e.Sichtbar = Math.Max(e.Sichtbar, d.Volume);
+                    e.Zuletzt = DateTime.UtcNow;
                 }
                 else
                 {
