@@ -162,7 +162,9 @@ namespace EvdeTix.GammaMaerkte
 
             var m = MarktJetzt();
             // A load is started once per market change, which includes the first bar after start.
-            if (m != null && m != _letzterMarkt)
+            // While another load is running, the change is left for a later call, so it is not
+            // marked as handled without a load of its own.
+            if (m != null && m != _letzterMarkt && Volatile.Read(ref _laeuft) == 0)
             {
                 _letzterMarkt = m;
                 _ = Laden();
