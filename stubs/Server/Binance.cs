@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Globalization;
 using System.Linq;
-using System.Text.Json;
 
 namespace EvdeTix.Server
 {
@@ -31,7 +30,7 @@ namespace EvdeTix.Server
                 case "/futures/data/openInterestHist":
                     if (p["period"] != "5m") return Server.Fehler(400, "Invalid period.");
                     var oi = Auswahl(zeilen.Where(z => z.F[8].Length > 0).ToList(), p, 30, 500);
-                    return oi == null ? Server.Fehler(400, "Invalid limit.") : Json(oi.Select(z => new
+                    return oi == null ? Server.Fehler(400, "Invalid limit.") : Server.Json(oi.Select(z => new
                     {
                         symbol = p["symbol"],
                         sumOpenInterest = z.F[8],
@@ -40,13 +39,13 @@ namespace EvdeTix.Server
                     }));
                 case "/fapi/v1/openInterest":
                     var mitOi = zeilen.Last(z => z.F[8].Length > 0);
-                    return Json(new { openInterest = mitOi.F[8], symbol = p["symbol"], time = mitOi.Zeit });
+                    return Server.Json(new { openInterest = mitOi.F[8], symbol = p["symbol"], time = mitOi.Zeit });
                 case "/fapi/v1/premiumIndex":
-                    return Json(new { symbol = p["symbol"], markPrice = letzte.F[4], lastFundingRate = letzte.F[9], time = letzte.Zeit });
+                    return Server.Json(new { symbol = p["symbol"], markPrice = letzte.F[4], lastFundingRate = letzte.F[9], time = letzte.Zeit });
                 case "/fapi/v1/klines":
                     if (p["interval"] != "5m") return Server.Fehler(400, "Invalid interval.");
                     var kerzen = Auswahl(zeilen, p, 500, 1500);
-                    return kerzen == null ? Server.Fehler(400, "Invalid limit.") : Json(kerzen.Select(z => new object[]
+                    return kerzen == null ? Server.Fehler(400, "Invalid limit.") : Server.Json(kerzen.Select(z => new object[]
                     {
                         z.Zeit, z.F[1], z.F[2], z.F[3], z.F[4], z.F[5], z.Zeit + 299_999, z.F[6], 0, z.F[7],
                         (Zahl(z.F[7]) * Zahl(z.F[6]) / Math.Max(Zahl(z.F[5]), 1e-12)).ToString(CultureInfo.InvariantCulture), "0"
@@ -71,7 +70,5 @@ namespace EvdeTix.Server
         }
 
         private static double Zahl(string s) => double.Parse(s, CultureInfo.InvariantCulture);
-
-        private static Antwort Json(object o) => new(200, JsonSerializer.Serialize(o));
     }
 }

@@ -10,7 +10,6 @@ using System;
 using System.Collections.Specialized;
 using System.Globalization;
 using System.Linq;
-using System.Text.Json;
 
 namespace EvdeTix.Server
 {
@@ -41,7 +40,7 @@ namespace EvdeTix.Server
                         underlying_price = Zahl(o.F[5]),
                         creation_timestamp = new DateTimeOffset(jetzt).ToUnixTimeMilliseconds()
                     });
-                return Json(new { jsonrpc = "2.0", result = liste });
+                return Server.Json(new { jsonrpc = "2.0", result = liste });
             }
             var dvol = string.IsNullOrEmpty(waehrung) ? null : s.Zeilen($"deribit_{waehrung}_dvol.csv");
             if (dvol == null || p["resolution"] != "3600" || p["start_timestamp"] == null || p["end_timestamp"] == null)
@@ -52,7 +51,7 @@ namespace EvdeTix.Server
                 .Where(z => z.Zeit >= von && z.Zeit <= bis && z.Zeit <= grenze).OrderBy(z => z.Zeit).ToList();
             // Wie Deribit: höchstens 1000 Punkte, die neuesten; continuation ist dann der Beginn für die nächste Seite zurück.
             var seite = zeilen.Skip(Math.Max(0, zeilen.Count - 1000)).ToList();
-            return Json(new
+            return Server.Json(new
             {
                 jsonrpc = "2.0",
                 result = new
@@ -64,13 +63,8 @@ namespace EvdeTix.Server
         }
 
         /// <summary>Verfall um 08:00 UTC: aus einem Datum oder aus Tagen ab dem Start des Servers.</summary>
-        private static DateTime Verfall(string text, Server s) =>
-            (int.TryParse(text, NumberStyles.Integer, Inv, out var tage)
-                ? s.Start.Date.AddDays(tage)
-                : DateTime.Parse(text, Inv, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal).Date).AddHours(8);
+        private static DateTime Verfall(string text, Server s) => s.Tag(text).AddHours(8);
 
         private static double Zahl(string s) => double.Parse(s, Inv);
-
-        private static Antwort Json(object o) => new(200, JsonSerializer.Serialize(o));
     }
 }

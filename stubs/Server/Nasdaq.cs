@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Globalization;
 using System.Linq;
-using System.Text.Json;
 
 namespace EvdeTix.Server
 {
@@ -39,8 +38,7 @@ namespace EvdeTix.Server
             var heute = DateTime.UtcNow.Date;
 
             var liste = roh
-                .Select(f => (verfall: int.TryParse(f[0], NumberStyles.Integer, Inv, out var tage) ? s.Start.AddDays(tage).Date : Datum(f[0]),
-                    strike: decimal.Parse(f[1], Inv), f))
+                .Select(f => (verfall: s.Tag(f[0]), strike: decimal.Parse(f[1], Inv), f))
                 .Where(z => z.verfall >= heute && z.verfall >= von && z.verfall <= bis)
                 .OrderBy(z => z.verfall).ThenBy(z => z.strike).Take(limit).ToList();
             var zeilen = new List<object>();
@@ -61,12 +59,12 @@ namespace EvdeTix.Server
                                            $"{symbol.ToLowerInvariant()}--{verfall:yyMMdd}c{strike * 1000:00000000}"
                     });
             }
-            return new Antwort(200, JsonSerializer.Serialize(new
+            return Server.Json(new
             {
                 data = new { totalRecord = liste.Count, table = new { rows = zeilen } },
                 message = (string)null,
                 status = new { rCode = 200 }
-            }));
+            });
         }
 
         private static DateTime Datum(string text) =>

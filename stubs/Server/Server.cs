@@ -50,6 +50,12 @@ namespace EvdeTix.Server
                 ? Start.AddMinutes(double.Parse(text, CultureInfo.InvariantCulture))
                 : DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
 
+        /// <summary>Tag aus einer Datendatei: Datum (2026-12-18) oder Zahl der Tage ab dem Start.</summary>
+        public DateTime Tag(string text) =>
+            int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var tage)
+                ? Start.Date.AddDays(tage)
+                : DateTime.ParseExact(text, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+
         /// <summary>Zeilen einer Datendatei ohne Kommentare und Kopfzeile, Felder mit Komma getrennt; null, wenn es sie nicht gibt.</summary>
         public List<string[]> Zeilen(string datei)
         {
@@ -67,6 +73,8 @@ namespace EvdeTix.Server
 
         public static Antwort Fehler(int status, string text) =>
             new(status, "{\"error\":" + System.Text.Json.JsonSerializer.Serialize(text) + "}");
+
+        public static Antwort Json(object o) => new(200, System.Text.Json.JsonSerializer.Serialize(o));
 
         private async Task Schleife()
         {
