@@ -172,12 +172,12 @@ namespace EvdeTix.MarketProfile
             s.Tief = Math.Min(s.Tief, c.Low);
             // Periods are counted from the session begin. Example: with 30-minute periods, a
             // candle 75 minutes in goes to period 2. A Periode of 0 or less counts as 1.
-            var minute = (int)((c.Time - s.Beginn).TotalMinutes / Math.Max(1, Periode));
+            var periode = (int)((c.Time - s.Beginn).TotalMinutes / Math.Max(1, Periode));
             var lo = Lvl(c.Low);
             var hi = Lvl(c.High);
             // A period's range is the union of its candles, so each row gets at most one TPO per
             // period.
-            s.Perioden[minute] = s.Perioden.TryGetValue(minute, out var p)
+            s.Perioden[periode] = s.Perioden.TryGetValue(periode, out var p)
                 ? (Math.Min(p.lo, lo), Math.Max(p.hi, hi)) : (lo, hi);
             // Volumen je Stufe: aus den Preisstufen der Kerze, sonst gleichmäßig auf die Kerzenspanne.
             var levels = c.GetAllPriceLevels()?.Where(x => x.Volume > 0).ToList();
@@ -318,21 +318,21 @@ namespace EvdeTix.MarketProfile
             // Label positions are collected again for each frame.
             _beschriftet.Clear();
             // kein Lock-Gehalten-beim-Zeichnen: der Rechenstand wird einmal per Snapshot gelesen
-            List<Sitzung> assest;
-            Sitzung cu;
+            List<Sitzung> sitzungen;
+            Sitzung laufend;
             lock (_lock)
             {
                 if (_sitzungen.Count == 0) return;
-                var alle = _sitzungen[_sitzungen.Count - 1];
-                cu = new Sitzung
+                var gespeichert = _sitzungen[_sitzungen.Count - 1];
+                laufend = new Sitzung
                 {
-                    Start = alle.Start, Ende = alle.Ende, Beginn = alle.Beginn, Eroeffnung = alle.Eroeffnung,
-                    Hoch = alle.Hoch, Tief = alle.Tief, IbHoch = alle.IbHoch, IbTief = alle.IbTief, IbFertig = alle.IbFertig
+                    Start = gespeichert.Start, Ende = gespeichert.Ende, Beginn = gespeichert.Beginn, Eroeffnung = gespeichert.Eroeffnung,
+                    Hoch = gespeichert.Hoch, Tief = gespeichert.Tief, IbHoch = gespeichert.IbHoch, IbTief = gespeichert.IbTief, IbFertig = gespeichert.IbFertig
                 };
-                // Perioden and Vol are copied entry by entry so that Hinzu on cu cannot change the
+                // Perioden and Vol are copied entry by entry so that Hinzu on laufend cannot change the
                 // stored session's dictionaries.
-                foreach (var t in alle.Perioden) cu.Perioden[t.Key] = t.Value;
-                foreach (var t in alle.Vol) cu.Vol[t.Key] = t.Value;
+                foreach (var t in gespeichert.Perioden) laufend.Perioden[t.Key] = t.Value;
+                foreach (var t in gespeichert.Vol) laufend.Vol[t.Key] = t.Value;
                 var letzte = GetCandle(CurrentBar - 1);
                 // The forming bar CurrentBar-1 is never in the stored state. It is added here to a
                 // copy, so the next redraw starts again from the unchanged stored data.
@@ -340,28 +340,28 @@ namespace EvdeTix.MarketProfile
                 {
                     // If the forming bar opens a new session, the stored last session is finalized
                     // now and kept whole, and the copy restarts with only that bar. The check
-                    // against alle.Start stops a second session from starting on the same bar.
-                    if (IsNewSession(CurrentBar - 1) && CurrentBar - 1 > alle.Start)
+                    // against gespeichert.Start stops a second session from starting on the same bar.
+                    if (IsNewSession(CurrentBar - 1) && CurrentBar - 1 > gespeichert.Start)
                     {
-                        Berechne(alle, true);
-                        cu = new Sitzung { Start = CurrentBar - 1, Ende = CurrentBar - 1, Beginn = letzte.Time, Eroeffnung = letzte.Open };
-                        assest = _sitzungen.ToList();
+                        Berechne(gespeichert, true);
+                        laufend = new Sitzung { Start = CurrentBar - 1, Ende = CurrentBar - 1, Beginn = letzte.Time, Eroeffnung = letzte.Open };
+                        sitzungen = _sitzungen.ToList();
                     }
-                    else assest = _sitzungen.Take(_sitzungen.Count - 1).ToList();
-                    Hinzu(cu, CurrentBar - 1, letzte);
+                    else sitzungen = _sitzungen.Take(_sitzungen.Count - 1).ToList();
+                    Hinzu(laufend, CurrentBar - 1, letzte);
                 }
-                else assest = _sitzungen.Take(_sitzungen.Count - 1).ToList();
-                Berechne(cu, false);
-                assest.Add(cu);
+                else sitzungen = _sitzungen.Take(_sitzungen.Count - 1).ToList();
+                Berechne(laufend, false);
+                sitzungen.Add(laufend);
             }
             var ersteSichtbar = ch.FirstVisibleBarNumber;
             var letzteSichtbar = ch.LastVisibleBarNumber;
             // aktiv is the copy built above, so ReferenceEquals picks out the live session.
-            var aktiv = assest[assest.Count - 1];
-            var vorherige = assest.Count > 1 ? assest[assest.Count - 2] : null;
+            var aktiv = sitzungen[sitzungen.Count - 1];
+            var vorherige = sitzungen.Count > 1 ? sitzungen[sitzungen.Count - 2] : null;
 
             // 1) Profile der sichtbaren Sitzungen, ab der ersten Kerze der Sitzung.
-            foreach (var s in assest.Where(s => s.Ende >= ersteSichtbar && s.Start <= letzteSichtbar && s.Tpo.Count > 0))
+            foreach (var s in sitzungen.Where(s => s.Ende >= ersteSichtbar && s.Start <= letzteSichtbar && s.Tpo.Count > 0))
             {
                 var x0 = ch.GetXByBar(s.Start, false);
                 var x1 = ch.GetXByBar(s.Ende, false);
@@ -451,9 +451,9 @@ namespace EvdeTix.MarketProfile
             var vortage = 0;
             // The counter also advances for sessions skipped by the continue below, so empty
             // sessions still use up one of the Vortage slots.
-            for (var i = assest.Count - 2; i >= 0 && vortage < Vortage; i--, vortage++)
+            for (var i = sitzungen.Count - 2; i >= 0 && vortage < Vortage; i--, vortage++)
             {
-                var s = assest[i];
+                var s = sitzungen[i];
                 if (s.Tpo.Count == 0) continue;
                 var datum = Handelstag(s);
                 var marken = new List<(long lvl, string name, Color c)>
