@@ -103,8 +103,8 @@ namespace EvdeTix.Oi
                     // Historie: 30 Tage in Happen (500 Stück × 5 min = 41 h pro Anfrage)
                     long von = jetzt - 30L * 86400000 + 10 * 60000;
                     // 500 × 5 min = 2500 min per request, so 30 days take 18 requests.
-                    for (long t = von; t < jetzt; t += 500L * 5 * 60000)
-                        await Holen($"&startTime={t}&endTime={Math.Min(jetzt, t + 500L * 5 * 60000)}");
+                    for (long t = von; t < jetzt; t += 500L * Ms)
+                        await Holen($"&startTime={t}&endTime={Math.Min(jetzt, t + 500L * Ms)}");
                     _geladen = true;
                     neu = true;
                 }
