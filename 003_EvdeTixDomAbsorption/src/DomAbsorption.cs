@@ -480,7 +480,7 @@ public class DomAbsorption : Indicator
                 var y = ct.GetYByPrice(order.Price);
                 // Bars scale to the largest volume in the snapshot. With Breite 160 and a max of
                 // 400, a 100-lot level is 40 px wide, and never less than 1 px.
-                var weite = Math.Max(1, (int)((decimal)Breite * order.Volume / max));
+                var weite = Math.Max(1, (int)(Breite * order.Volume / max));
                 var gross = order.Volume >= GrosseOrder;
 
                 var col = order.DataType == MarketDataType.Bid
@@ -756,8 +756,7 @@ public class DomAbsorption : Indicator
         }
 
         _gemeldet[preis] = now;
-        var id = "Alert1";
-        AddAlert(id,
+        AddAlert("Alert1",
                  $"{InstrumentInfo?.Instrument}: {text} bei " +
                  $"{ChartInfo.GetPriceString(preis)} (Value Area)");
     }
