@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -53,7 +54,7 @@ namespace EvdeTix.Gamma
         /// <summary>
         /// One static client is shared by all instances, with a 20-second timeout per request.
         /// </summary>
-        private static readonly System.Net.Http.HttpClient Web = new()
+        private static readonly HttpClient Web = new()
         {
             Timeout = TimeSpan.FromSeconds(20),
         };
@@ -199,7 +200,7 @@ namespace EvdeTix.Gamma
                 _bisBar = bar - 1;
                 if (TagebuchZeigen && bar - 1 >= _startBar && bar >= 2)
                     try { Tagebuch(bar - 1); }
-                    catch (System.Exception) { }
+                    catch (Exception) { }
             }
         }
 
@@ -328,7 +329,7 @@ namespace EvdeTix.Gamma
                     w.WriteLine(zeile);
                 }
             }
-            catch (System.Exception) { /* nie stören */ }
+            catch (Exception) { /* nie stören */ }
         }
 
         private async Task Laden()
@@ -345,7 +346,7 @@ namespace EvdeTix.Gamma
                 if (erg.JeStrike.Count > 0)
                     StandSchreiben("BTC", erg.Gesamt, erg.CallWand, erg.PutWand, erg.Flip);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 lock (_lock)
                 {
@@ -388,7 +389,7 @@ namespace EvdeTix.Gamma
                 // The table is swapped as a whole under the lock, so readers never see half of it.
                 lock (_lock) { _tq = neu; _tqStand = stand; }
             }
-            catch (System.Exception) { }
+            catch (Exception) { }
         }
 
         /// <summary>Der Zeitrahmen des Charts, in Minuten. Bei 30 Minuten heißt das M30.</summary>
@@ -407,7 +408,7 @@ namespace EvdeTix.Gamma
                 return min <= 7 ? "M5" : min <= 20 ? "M15" : min <= 45 ? "M30"
                     : "M30, hier nur Richtwert"; // ab H1 stehen die Zahlen für 30 Minuten
             }
-            catch (System.Exception) { return "M30"; }
+            catch (Exception) { return "M30"; }
         }
 
         /// <summary>
@@ -514,7 +515,7 @@ namespace EvdeTix.Gamma
                     m.Kurs1h = (neu / alt - 1) * 100;
                 }
             }
-            catch (System.Exception ex) { m.Fehler = "Binance nicht erreichbar: " + ex.GetType().Name; }
+            catch (Exception ex) { m.Fehler = "Binance nicht erreichbar: " + ex.GetType().Name; }
             finally { Interlocked.Exchange(ref _laeuftMarkt, 0); }
             lock (_lock) _markt = m;
             Neuzeichnen();
@@ -543,13 +544,13 @@ namespace EvdeTix.Gamma
                 // wall, put wall, flip.
                 File.WriteAllText(datei, inhalt);
             }
-            catch (System.Exception) { /* nie stören */ }
+            catch (Exception) { /* nie stören */ }
         }
 
         private void Neuzeichnen()
         {
             try { if (ChartInfo?.PriceChartContainer != null) RedrawChart(new RedrawArg(ChartInfo.PriceChartContainer.Region)); }
-            catch (System.Exception) { }
+            catch (Exception) { }
         }
 
         private Ergebnis Rechnen(string json)
@@ -738,15 +739,13 @@ namespace EvdeTix.Gamma
             var gruende = new List<(decimal Strike, int Zahl, double Gamma, string Text)>();
             if (ZusammenspielZeigen && max > 0)
             {
-                var vw = VwapJetzt();
-                var vwap = vw.vwap;
-                var sd = vw.sd;
+                var (vwap, sd) = VwapJetzt();
                 List<MarketDataArg> heatmap;
                 try
                 {
                     heatmap = MarketDepthInfo?.GetMarketDepthSnapshot()?.ToList() ?? new();
                 }
-                catch (System.Exception) { heatmap = new(); }
+                catch (Exception) { heatmap = new(); }
                 foreach (var kv in e.JeStrike)
                 {
                     var k = kv.Key;
@@ -768,9 +767,9 @@ namespace EvdeTix.Gamma
                         }
                     // Depth volume within tolerance is summed per side. Each side at or above
                     // GrosseOrder adds one reason.
-                    decimal arg = heatmap.Where(x => x.DataType == MarketDataType.Bid && Math.Abs(x.Price - k) <= tol).Sum(x => x.Volume);
+                    decimal bid = heatmap.Where(x => x.DataType == MarketDataType.Bid && Math.Abs(x.Price - k) <= tol).Sum(x => x.Volume);
                     decimal ask = heatmap.Where(x => x.DataType == MarketDataType.Ask && Math.Abs(x.Price - k) <= tol).Sum(x => x.Volume);
-                    if (arg >= GrosseOrder) { nennung.Add($"{arg:0} BTC Kauf"); zahl++; }
+                    if (bid >= GrosseOrder) { nennung.Add($"{bid:0} BTC Kauf"); zahl++; }
                     if (ask >= GrosseOrder) { nennung.Add($"{ask:0} BTC Verkauf"); zahl++; }
                     if (zahl == 0) continue;
                     string was = k == e.PutWand ? "Put-Wand"
@@ -793,13 +792,13 @@ namespace EvdeTix.Gamma
                 }
             }
 
-            Linie(ctx, ch, e.CallWand, Color.FromArgb(0, 220, 120), 2, System.Drawing.Drawing2D.DashStyle.Solid,
+            Linie(ctx, ch, e.CallWand, Color.FromArgb(0, 220, 120), 2, DashStyle.Solid,
                   "Call-Wand " + ChartInfo.GetPriceString(e.CallWand));
             if (e.PutWand > 0)
-                Linie(ctx, ch, e.PutWand, Color.FromArgb(255, 80, 80), 2, System.Drawing.Drawing2D.DashStyle.Solid,
+                Linie(ctx, ch, e.PutWand, Color.FromArgb(255, 80, 80), 2, DashStyle.Solid,
                       "Put-Wand " + ChartInfo.GetPriceString(e.PutWand));
             if (e.Flip.HasValue)
-                Linie(ctx, ch, (decimal)e.Flip.Value, Color.FromArgb(255, 210, 0), 1, System.Drawing.Drawing2D.DashStyle.Dash,
+                Linie(ctx, ch, (decimal)e.Flip.Value, Color.FromArgb(255, 210, 0), 1, DashStyle.Dash,
                       "Gamma-Flip " + ChartInfo.GetPriceString(Math.Round((decimal)e.Flip.Value)));
 
             if (!KastenZeigen) return;
@@ -817,13 +816,13 @@ namespace EvdeTix.Gamma
             lock (_lock) m = _markt;
             if (OiZeigen && m != null)
             {
-                var boends = Color.FromArgb(120, 180, 255);
+                var blau = Color.FromArgb(120, 180, 255);
                 if (m.Fehler != null)
                     zeilen.Add((m.Fehler, _kleinK, Color.Orange));
                 else
                 {
-                    zeilen.Add(($"Binance · OI 1 h {Pz(m.Oi1h, "+0.0;−0.0")} · 4 h {Pz(m.Oi4h, "+0.0;−0.0")} · Funding {Pz(m.Funding, "+0.000;−0.000")}", _kleinK, boends));
-                    zeilen.Add(("Kurs 1 h " + Pz(m.Kurs1h, "+0.0;−0.0") + " · " + Deutung(m), _kleinK, boends));
+                    zeilen.Add(($"Binance · OI 1 h {Pz(m.Oi1h, "+0.0;−0.0")} · 4 h {Pz(m.Oi4h, "+0.0;−0.0")} · Funding {Pz(m.Funding, "+0.000;−0.000")}", _kleinK, blau));
+                    zeilen.Add(("Kurs 1 h " + Pz(m.Kurs1h, "+0.0;−0.0") + " · " + Deutung(m), _kleinK, blau));
                 }
             }
 
@@ -849,7 +848,7 @@ namespace EvdeTix.Gamma
             }
 
             if (TrefferquoteZeigen)
-                try { TrefferquoteZeilen(zeilen, e); } catch (System.Exception) { }
+                try { TrefferquoteZeilen(zeilen, e); } catch (Exception) { }
 
             int breit = zeilen.Max(z => ctx.MeasureString(z.t, z.f).Width) + 10;
             // The box height follows the line count at 17 pixels per line plus padding.
@@ -865,7 +864,7 @@ namespace EvdeTix.Gamma
         }
 
         private void Linie(RenderContext ctx, IChartContainer ch, decimal preis, Color farbe, int dicke,
-                           System.Drawing.Drawing2D.DashStyle stil, string text)
+                           DashStyle stil, string text)
         {
             int y = ch.GetYByPrice(preis, false);
             // Lines whose price falls outside the chart region are not drawn.
