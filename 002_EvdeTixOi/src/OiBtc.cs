@@ -38,7 +38,7 @@ namespace EvdeTix.Oi
         private string _fehler;
         private bool _geladen;
         private int _laeuft;
-        private System.Threading.Timer _timer;
+        private Timer _timer;
         private readonly object _lock = new object();
         private readonly SortedList<long, double> _oi = new SortedList<long, double>();
 
@@ -71,7 +71,7 @@ namespace EvdeTix.Oi
             _timer?.Dispose();
             // The first load starts after 1 s, then it repeats at least every 20 s. Sekunden is
             // read only here.
-            _timer = new System.Threading.Timer(f => Laden(), null,
+            _timer = new Timer(f => Laden(), null,
                 TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(Math.Max(20, Sekunden)));
         }
 
