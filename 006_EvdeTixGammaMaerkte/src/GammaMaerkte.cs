@@ -76,7 +76,7 @@ namespace EvdeTix.GammaMaerkte
 
             EnableCustomDrawing = true;
             DrawAbovePrice = false;
-            SubscribeToDrawingEvents((DrawingLayouts)8);
+            SubscribeToDrawingEvents(DrawingLayouts.Final);
         }
 
         protected override void OnInitialize()
