@@ -341,8 +341,8 @@ namespace EvdeTix.Gefangen
                     // Profit or loss is judged against the close of the last bar.
                     var kurs = (double)GetCandle(CurrentBar - 1).Close;
 
-                    var gruen = Color.FromArgb(58, 141, 255);     // Longs = blau ueber dem Kurs
-                    var cyan = Color.FromArgb(255, 159, 28);     // Shorts = orange unter dem Kurs
+                    var blau = Color.FromArgb(58, 141, 255);     // Longs = blau ueber dem Kurs
+                    var orange = Color.FromArgb(255, 159, 28);     // Shorts = orange unter dem Kurs
                     // Longs above the current price and shorts below it are the ones in loss.
                     var longs = k.Longs.Where(x => x.Key > kurs).ToList();
                     var shorts = k.Shorts.Where(x => x.Key < kurs).ToList();
@@ -391,14 +391,14 @@ namespace EvdeTix.Gefangen
                     // in the Historical pass.
                     if (layout == DrawingLayouts.Final)
                     {
-                        foreach (var x in k.Longs) if (x.Key > kurs) Block(x.Key, x.Value, gruen, true);
-                        else if (PlusZeigen) Block(x.Key, x.Value, gruen, false);
-                        foreach (var x in k.Shorts) if (x.Key < kurs) Block(x.Key, x.Value, cyan, true);
-                        else if (PlusZeigen) Block(x.Key, x.Value, cyan, false);
+                        foreach (var x in k.Longs) if (x.Key > kurs) Block(x.Key, x.Value, blau, true);
+                        else if (PlusZeigen) Block(x.Key, x.Value, blau, false);
+                        foreach (var x in k.Shorts) if (x.Key < kurs) Block(x.Key, x.Value, orange, true);
+                        else if (PlusZeigen) Block(x.Key, x.Value, orange, false);
                         if (HebelZeigen)
                         {
-                            HebelZeichne(longs, true, gruen);
-                            HebelZeichne(shorts, false, cyan);
+                            HebelZeichne(longs, true, blau);
+                            HebelZeichne(shorts, false, orange);
                         }
                         return;
                     }
@@ -410,7 +410,7 @@ namespace EvdeTix.Gefangen
                         // The label position is clamped to 5–90 % of the chart width.
                         var link = reg.Left + (int)(reg.Width * Math.Max(5, Math.Min(90, HebelText)) / 100.0);
                         var etiketten = new List<(int Y, string Text, Color Farbe)>();
-                        foreach (var (seite, lang, farbe) in new[] { (shorts, false, cyan), (longs, true, gruen) })
+                        foreach (var (seite, lang, farbe) in new[] { (shorts, false, orange), (longs, true, blau) })
                         {
                             if (seite.Count == 0) continue;
                             var block = seite.OrderByDescending(x => x.Value).First().Key;
@@ -444,8 +444,8 @@ namespace EvdeTix.Gefangen
                     var zeilen = new List<(string Text, RenderFont Font, Color Farbe)>
                     {
                         ($"Gefangene Positionen · Schätzung · Stand {k.Stand:HH:mm}", _fett, Color.White),
-                        ($"Longs im Minus: {Btc(Summe(longs))} · Einstieg im Schnitt {Preis(Schnitt(longs))}", _klein, gruen),
-                        ($"Shorts im Minus: {Btc(Summe(shorts))} · Einstieg im Schnitt {Preis(Schnitt(shorts))}", _klein, cyan),
+                        ($"Longs im Minus: {Btc(Summe(longs))} · Einstieg im Schnitt {Preis(Schnitt(longs))}", _klein, blau),
+                        ($"Shorts im Minus: {Btc(Summe(shorts))} · Einstieg im Schnitt {Preis(Schnitt(shorts))}", _klein, orange),
                     };
                     if (longs.Count > 0)
                     {
@@ -463,7 +463,7 @@ namespace EvdeTix.Gefangen
                     if (HebelZeigen)
                     {
                         // Groesster Block je Seite
-                        foreach (var (seite, lang, farbe) in new[] { (shorts, false, cyan), (longs, true, gruen) })
+                        foreach (var (seite, lang, farbe) in new[] { (shorts, false, orange), (longs, true, blau) })
                         {
                             if (seite.Count == 0) continue;
                             var block = seite.OrderByDescending(x => x.Value).First().Key;
@@ -482,7 +482,7 @@ namespace EvdeTix.Gefangen
                     var hoehe = zeilen.Count * 17 + 6;
                     var box = new Rectangle(KastenRechts ? reg.Right - breite2 - KastenAbstandSeite : reg.Left + KastenAbstandSeite, reg.Top + KastenAbstandOben, breite2, hoehe);
                     ctx.FillRectangle(Color.FromArgb(235, 12, 12, 12), box);
-                    ctx.DrawRectangle(new RenderPen(gruen, 1f), box);
+                    ctx.DrawRectangle(new RenderPen(blau, 1f), box);
                     for (var i = 0; i < zeilen.Count; i++)
                         ctx.DrawString(zeilen[i].Text, zeilen[i].Font, zeilen[i].Farbe, box.Left + 5, box.Top + 3 + i * 17);
                     break;
