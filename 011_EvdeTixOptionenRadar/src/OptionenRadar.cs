@@ -300,8 +300,8 @@ namespace EvdeTix.OptionenRadar
             erg.Naechster = verfaelle[0];
             // Largest-OI expiry within 35 days, falling back to all expiries if none is that
             // close.
-            var mitWert = verfaelle.Where(v => v.Tage <= 35).ToList();
-            erg.Groesster = (mitWert.Count > 0 ? mitWert : verfaelle).OrderByDescending(v => v.Oi).First();
+            var bis35 = verfaelle.Where(v => v.Tage <= 35).ToList();
+            erg.Groesster = (bis35.Count > 0 ? bis35 : verfaelle).OrderByDescending(v => v.Oi).First();
             // Short and long may resolve to the same expiry; the term-structure row then reads as
             // not inverted.
             erg.Kurz = verfaelle.OrderBy(v => Math.Abs(v.Tage - 7)).First();
@@ -310,8 +310,8 @@ namespace EvdeTix.OptionenRadar
             // Put OI over call OI for expiries up to 30 days: 1200 puts against 1500 calls give
             // 0.80. It is 0 when no call OI exists.
             var bis30 = opt.Where(o => o.T * 365 <= 30).ToList();
-            double b1 = bis30.Where(o => o.Call).Sum(o => o.Oi);
-            erg.PutCall = b1 > 0 ? bis30.Where(o => !o.Call).Sum(o => o.Oi) / b1 : 0;
+            double callOi = bis30.Where(o => o.Call).Sum(o => o.Oi);
+            erg.PutCall = callOi > 0 ? bis30.Where(o => !o.Call).Sum(o => o.Oi) / callOi : 0;
             return erg;
         }
 
@@ -341,7 +341,7 @@ namespace EvdeTix.OptionenRadar
             lock (_lock) s = _erg;
             if (s == null || s.Naechster == null)
             {
-                ctx.DrawString((s != null ? s.Fehler : null) ?? "Optionen-Radar: lade Deribit …", _klein,
+                ctx.DrawString(s?.Fehler ?? "Optionen-Radar: lade Deribit …", _klein,
                     Color.Gray, r.Left + 8, r.Top + KastenOben);
                 return;
             }
