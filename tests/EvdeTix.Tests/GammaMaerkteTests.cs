@@ -51,7 +51,8 @@ namespace EvdeTixTests
             // Faktor 5000 / 500: Strike 505 → 5050 (y 50), 495 → 4950 (y 550)
             Assert.Contains("DrawLine #C800DC78/2/Solid 0 50 1025 50", z);
             Assert.Contains("DrawLine #C8FF5050/2/Solid 0 550 1025 550", z);
-            Assert.Contains("FillRectangle #9600C878 885 43 140 14", z);
+            // Größter Balken: Breite 140, durch das Abrunden von 140 · v / v in double auch 139
+            Assert.Contains(z, l => l is "FillRectangle #9600C878 885 43 140 14" or "FillRectangle #9600C878 886 43 139 14");
             Assert.Contains(z, l => l.StartsWith("FillRectangle #96E63C3C ") && l.Split(' ')[3] == "543");
             // Flip: Vorzeichenwechsel der Summe zwischen 4987,5 und 5000, linear dazwischen 4997,4
             Assert.Contains("DrawLine #C8FFD200/1/Dash 0 313 1025 313", z);
